@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using Xunit;
+
+namespace Encadeadores.Testes
+{
+    // Cada job rodado pelo Encadeador.exe como o usuário o roda, contra o stand-in do webservice da cidade
+    public class EncadeadorTestes
+    {
+        [Fact]
+        public void VersaoEUrls()
+        {
+            Ambiente ambiente = new Ambiente();
+            Assert.Equal("4", ambiente.Roda("versao").Trim());
+            Assert.Equal("producao: http://nfse.cataguases.mg.gov.br/webservices/2.02/nfse.wsdl\n" +
+                         "homologacao: http://homologacaocataguases.agilistecnologia.com.br/webservices/1.00/nfse.wsdl\n",
+                         ambiente.Roda("urls").Replace("\r", ""));
+        }
+
+        [Fact]
+        public void OperacaoDesconhecidaOuEnvelopeQueFaltaMostraOUso()
+        {
+            Ambiente ambiente = new Ambiente();
+            Assert.StartsWith("Uso:", Assert.Throws<InvalidOperationException>(() => ambiente.Roda("emitir")).Message);
+            Assert.StartsWith("Uso:", Assert.Throws<InvalidOperationException>(() => ambiente.Roda("enviar", "nao-existe.xml")).Message);
+        }
+
+        [Fact]
+        public void EnviaLoteAssinado()
+        {
+            string resposta = new Ambiente().Envia();
+            Assert.Contains("<NumeroLote>1</NumeroLote>", resposta);
+            Assert.Contains("<Protocolo>1</Protocolo>", resposta);
+        }
+
+        [Fact]
+        public void LoteSemAssinaturaRecusadoPelaPrefeitura()
+        {
+            Ambiente ambiente = new Ambiente();
+            string resposta = ambiente.Roda("enviar", "enviar-lote.xml");
+            Assert.Contains("<Codigo>E4</Codigo>", resposta);
+            Assert.DoesNotContain("<Protocolo>", resposta);
+        }
+
+        [Fact]
+        public void ConsultaLote()
+        {
+            Ambiente ambiente = new Ambiente();
+            ambiente.Envia();
+            string resposta = ambiente.Roda("consultar-lote", "consultar-lote.xml");
+            Assert.Contains("<Situacao>4</Situacao>", resposta);
+            Assert.Contains("<InfNfse><Numero>1</Numero>", resposta);
+            Assert.Contains("<IdentificacaoRps><Numero>1</Numero><Serie>A</Serie><Tipo>1</Tipo>", resposta);
+        }
+
+        [Fact]
+        public void ConsultaLoteComONumeroComoAPrefeituraEscreve()
+        {
+            Ambiente ambiente = new Ambiente(numeroNotaPrefeitura: "99888777000166, 11222333000181");
+            ambiente.Envia();
+            Assert.Contains("<InfNfse><Numero>000000000000001</Numero>", ambiente.Roda("consultar-lote", "consultar-lote.xml"));
+        }
+
+        [Fact]
+        public void ConsultaLoteDeProtocoloDesconhecido()
+        {
+            string resposta = new Ambiente().Roda("consultar-lote", "consultar-lote.xml");
+            Assert.Contains("<Situacao>3</Situacao>", resposta);
+            Assert.Contains("<Codigo>E86</Codigo>", resposta);
+        }
+
+        [Fact]
+        public void ConsultaLoteEmProcessamento()
+        {
+            Ambiente ambiente = new Ambiente(atraso: 60000);
+            ambiente.Envia();
+            string resposta = ambiente.Roda("consultar-lote", "consultar-lote.xml");
+            Assert.Contains("<Situacao>2</Situacao>", resposta);
+            Assert.Contains("<Codigo>E99</Codigo>", resposta);
+        }
+
+        [Fact]
+        public void ConsultaNfsePorRps()
+        {
+            Ambiente ambiente = new Ambiente();
+            ambiente.Envia();
+            string resposta = ambiente.Roda("consultar-rps", "consultar-rps.xml");
+            Assert.Contains("<InfNfse><Numero>1</Numero>", resposta);
+            Assert.Contains("<IdentificacaoRps><Numero>1</Numero><Serie>A</Serie>", resposta);
+        }
+
+        [Fact]
+        public void ConsultaNfsePorRpsNaoEncontrado()
+        {
+            string resposta = new Ambiente().Roda("consultar-rps", "consultar-rps.xml");
+            Assert.Contains("<ListaMensagemRetorno>", resposta);
+            Assert.Contains("<Codigo>E92</Codigo>", resposta);
+        }
+
+        [Fact]
+        public void ConsultaNfsePorFaixa()
+        {
+            Ambiente ambiente = new Ambiente();
+            ambiente.Envia();
+            string resposta = ambiente.Roda("consultar-faixa", "consultar-faixa.xml");
+            nfsetipos.ConsultarNfseFaixaResposta faixa = (nfsetipos.ConsultarNfseFaixaResposta)new XmlSerializer(typeof(nfsetipos.ConsultarNfseFaixaResposta)).Deserialize(new StringReader(resposta));
+            nfsetipos.tcInfNfse nfse = ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)faixa.Item).CompNfse[0].Nfse.InfNfse;
+            Assert.Equal("000000000000001", nfse.Numero);
+            Assert.Equal(new[] { 850.00m, 42.50m, 855.50m }, new[] { nfse.ValoresNfse.BaseCalculo, nfse.ValoresNfse.ValorIss, nfse.ValoresNfse.ValorLiquidoNfse });
+        }
+
+        [Fact]
+        public void CancelaNfseUmaVezSo()
+        {
+            Ambiente ambiente = new Ambiente();
+            ambiente.Envia();
+            string resposta = ambiente.Roda("cancelar", "cancelar.xml");
+            Assert.Contains("<RetCancelamento>", resposta);
+            Assert.Contains("<IdentificacaoNfse><Numero>000000000000001</Numero>", resposta);
+            resposta = ambiente.Roda("cancelar", "cancelar.xml");
+            Assert.DoesNotContain("<RetCancelamento>", resposta);
+            Assert.Contains("<Codigo>E79</Codigo>", resposta);
+        }
+    }
+}
