@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -41,6 +42,26 @@ namespace Encadeadores.Testes
             string resposta = ambiente.Roda("enviar", "enviar-lote.xml");
             Assert.Contains("<Codigo>E4</Codigo>", resposta);
             Assert.DoesNotContain("<Protocolo>", resposta);
+        }
+
+        [Fact]
+        public void EnvioSincronoDevolveAsNfseDoLote()
+        {
+            Ambiente ambiente = new Ambiente(atraso: 1500);
+            string resposta = ambiente.Envia("enviar-sincrono");
+            Assert.Contains("<Situacao>4</Situacao>", resposta);
+            Assert.Contains("<InfNfse><Numero>1</Numero>", resposta);
+            // Alguma consulta viu o lote ainda em processamento e as consultas pararam quando ele foi processado
+            Assert.Contains("<Situacao>2</Situacao>", ambiente.Log);
+            Assert.InRange(Regex.Matches(ambiente.Log, "BeltaroConsultarLoteRps").Count, 2, 9);
+        }
+
+        [Fact]
+        public void EnvioSincronoRecusadoDevolveARespostaDoEnvio()
+        {
+            Ambiente ambiente = new Ambiente();
+            Assert.Contains("<Codigo>E4</Codigo>", ambiente.Roda("enviar-sincrono", "enviar-lote.xml"));
+            Assert.DoesNotContain("BeltaroConsultarLoteRps", ambiente.Log);
         }
 
         [Fact]
@@ -99,7 +120,7 @@ namespace Encadeadores.Testes
         }
 
         [Fact]
-        public void ConsultaNfsePorFaixa()
+        public void ConsultaNfsePorFaixaComOsValoresDoRps()
         {
             Ambiente ambiente = new Ambiente();
             ambiente.Envia();
@@ -108,6 +129,10 @@ namespace Encadeadores.Testes
             nfsetipos.tcInfNfse nfse = ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)faixa.Item).CompNfse[0].Nfse.InfNfse;
             Assert.Equal("000000000000001", nfse.Numero);
             Assert.Equal(new[] { 850.00m, 42.50m, 855.50m }, new[] { nfse.ValoresNfse.BaseCalculo, nfse.ValoresNfse.ValorIss, nfse.ValoresNfse.ValorLiquidoNfse });
+            nfsetipos.tcValoresDeclaracaoServico valores = nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Valores;
+            Assert.Equal(new[] { 1000m, 100m, 6.50m, 30m, 11m, 15m, 10m, 2m, 42.50m, 0.05m, 50m, 20m },
+                         new[] { valores.ValorServicos, valores.ValorDeducoes, valores.ValorPis, valores.ValorCofins, valores.ValorInss, valores.ValorIr,
+                                 valores.ValorCsll, valores.OutrasRetencoes, valores.ValorIss, valores.Aliquota, valores.DescontoIncondicionado, valores.DescontoCondicionado });
         }
 
         [Fact]

@@ -102,7 +102,24 @@ namespace plugins
         public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
                                                 int tentativas, int intervalo, ref string resposta)
         {
+            protocolo = null;
+            BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
+            if (protocolo == null)
+                return;
 
+            nfsetipos.BeltaroConsultarLoteRpsEnvio consulta = new nfsetipos.BeltaroConsultarLoteRpsEnvio();
+            consulta.ConsultarLoteRpsEnvio = new nfsetipos.ConsultarLoteRpsEnvio();
+            consulta.ConsultarLoteRpsEnvio.Prestador = new nfsetipos.tcIdentificacaoPrestador();
+            consulta.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj;
+            consulta.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
+            consulta.ConsultarLoteRpsEnvio.Protocolo = protocolo;
+            for (int i = 0; i < tentativas; i++)
+            {
+                System.Threading.Thread.Sleep(intervalo);
+                BeltaroConsultarLoteRps(consulta, url, certificado, ref resposta);
+                if (!resposta.Contains("<Situacao>2</Situacao>"))
+                    break;
+            }
         }
 
         public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
@@ -921,32 +938,32 @@ namespace plugins
                     destValores.ValorServicos = origValores.ValorServicos;
                     destValores.ValorDeducoesSpecified = origValores.ValorDeducoesSpecified;
                     destValores.ValorDeducoes = origValores.ValorDeducoes;
-                    destValores.ValorPisSpecified = destValores.ValorPisSpecified;
-                    destValores.ValorPis = destValores.ValorPis;
-                    destValores.ValorCofinsSpecified = destValores.ValorCofinsSpecified;
-                    destValores.ValorCofins = destValores.ValorCofins;
-                    destValores.ValorInssSpecified = destValores.ValorInssSpecified;
-                    destValores.ValorInss = destValores.ValorInss;
-                    destValores.ValorIrSpecified = destValores.ValorIrSpecified;
-                    destValores.ValorIr = destValores.ValorIr;
-                    destValores.ValorCsllSpecified = destValores.ValorCsllSpecified;
-                    destValores.ValorCsll = destValores.ValorCsll;
-                    destValores.OutrasRetencoesSpecified = destValores.OutrasRetencoesSpecified;
-                    destValores.OutrasRetencoes = destValores.OutrasRetencoes;
-                    destValores.ValorIssSpecified = destValores.ValorIssSpecified;
-                    destValores.ValorIss = destValores.ValorIss;
-                    destValores.AliquotaSpecified = destValores.AliquotaSpecified;
-                    destValores.Aliquota = destValores.Aliquota;
-                    destValores.DescontoIncondicionadoSpecified = destValores.DescontoIncondicionadoSpecified;
-                    destValores.DescontoIncondicionado = destValores.DescontoIncondicionado;
-                    destValores.DescontoCondicionadoSpecified = destValores.DescontoCondicionadoSpecified;
-                    destValores.DescontoCondicionado = destValores.DescontoCondicionado;
+                    destValores.ValorPisSpecified = origValores.ValorPisSpecified;
+                    destValores.ValorPis = origValores.ValorPis;
+                    destValores.ValorCofinsSpecified = origValores.ValorCofinsSpecified;
+                    destValores.ValorCofins = origValores.ValorCofins;
+                    destValores.ValorInssSpecified = origValores.ValorInssSpecified;
+                    destValores.ValorInss = origValores.ValorInss;
+                    destValores.ValorIrSpecified = origValores.ValorIrSpecified;
+                    destValores.ValorIr = origValores.ValorIr;
+                    destValores.ValorCsllSpecified = origValores.ValorCsllSpecified;
+                    destValores.ValorCsll = origValores.ValorCsll;
+                    destValores.OutrasRetencoesSpecified = origValores.OutrasRetencoesSpecified;
+                    destValores.OutrasRetencoes = origValores.OutrasRetencoes;
+                    destValores.ValorIssSpecified = origValores.ValorIssSpecified;
+                    destValores.ValorIss = origValores.ValorIss;
+                    destValores.AliquotaSpecified = origValores.AliquotaSpecified;
+                    destValores.Aliquota = origValores.Aliquota;
+                    destValores.DescontoIncondicionadoSpecified = origValores.DescontoIncondicionadoSpecified;
+                    destValores.DescontoIncondicionado = origValores.DescontoIncondicionado;
+                    destValores.DescontoCondicionadoSpecified = origValores.DescontoCondicionadoSpecified;
+                    destValores.DescontoCondicionado = origValores.DescontoCondicionado;
 
                 }
 
                 destServico.IssRetido = origServico.IssRetido;
-                destServico.ResponsavelRetencaoSpecified = destServico.ResponsavelRetencaoSpecified;
-                destServico.ResponsavelRetencao = destServico.ResponsavelRetencao;
+                destServico.ResponsavelRetencaoSpecified = origServico.ResponsavelRetencaoSpecified;
+                destServico.ResponsavelRetencao = origServico.ResponsavelRetencao;
                 destServico.ItemListaServico = origServico.ItemListaServico;
                 destServico.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
                 destServico.CodigoCnae = origServico.CodigoCnae;
@@ -1026,6 +1043,7 @@ namespace plugins
             if (url.ToLower().StartsWith("https"))
             {
                 req.ClientCertificates.Add(certificado);
+                req.ServerCertificateValidationCallback = ValidaCertificado;
             }
             req.Method = "POST";
             req.ContentType = "text/xml;charset=UTF-8";
