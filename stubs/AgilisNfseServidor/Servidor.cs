@@ -104,7 +104,8 @@ namespace AgilisNfseServidor
                 case "RecepcionarLoteRps":
                     return RecepcionaLote(dados, cpfCnpj);
                 case "ConsultarLoteRps":
-                    Lote consultado = lotes.Find(l => l.Protocolo == Texto(dados, "Protocolo") && l.CpfCnpj == cpfCnpj);
+                    string protocolo = Texto(dados, "Protocolo");
+                    Lote consultado = lotes.Find(l => l.Protocolo == protocolo && l.CpfCnpj == cpfCnpj);
                     if (consultado == null)
                         return Erro("ConsultarLoteRpsResposta", "E86", "Número do protocolo não encontrado para este prestador", "Informe o protocolo que o envio do lote devolveu");
                     if (consultado.Notas == null)
@@ -118,10 +119,11 @@ namespace AgilisNfseServidor
                     return "<ConsultarNfseRpsResposta xmlns=\"" + NAMESPACE + "\">" + nota.CompNfse + "</ConsultarNfseRpsResposta>";
                 case "ConsultarNfsePorFaixa":
                     long inicial = long.Parse(Texto(dados, "NumeroNfseInicial"));
-                    long final = Texto(dados, "NumeroNfseFinal") == null ? inicial : long.Parse(Texto(dados, "NumeroNfseFinal"));
-                    int pagina = Texto(dados, "Pagina") == null ? 1 : int.Parse(Texto(dados, "Pagina"));
+                    string numeroFinal = Texto(dados, "NumeroNfseFinal");
+                    long final = numeroFinal == null ? inicial : long.Parse(numeroFinal);
+                    string pagina = Texto(dados, "Pagina");
                     List<Nota> faixa = notas.FindAll(n => n.CpfCnpj == cpfCnpj && n.Numero >= inicial && n.Numero <= final);
-                    int inicio = (pagina - 1) * 50;
+                    int inicio = ((pagina == null ? 1 : int.Parse(pagina)) - 1) * 50;
                     if (faixa.Count <= inicio)
                         return Erro("ConsultarNfseFaixaResposta", "E78", "Nenhuma NFS-e do prestador na faixa informada", "Confira a faixa e a página");
                     return "<ConsultarNfseFaixaResposta xmlns=\"" + NAMESPACE + "\">" + ListaNfse(faixa.GetRange(inicio, Math.Min(50, faixa.Count - inicio))) + "</ConsultarNfseFaixaResposta>";

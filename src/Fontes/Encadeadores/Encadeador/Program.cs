@@ -17,39 +17,6 @@ namespace Encadeador
 
         public static int Main(string[] args)
         {
-            string operacao = args.Length > 0 ? args[0] : "";
-            Type tipoEnvelope = null;
-            switch (operacao)
-            {
-                case "enviar":
-                case "enviar-sincrono":
-                    tipoEnvelope = typeof(nfsetipos.BeltaroEnviarLoteRpsEnvio);
-                    break;
-                case "consultar-lote":
-                    tipoEnvelope = typeof(nfsetipos.BeltaroConsultarLoteRpsEnvio);
-                    break;
-                case "consultar-rps":
-                    tipoEnvelope = typeof(nfsetipos.BeltaroConsultarNfseRpsEnvio);
-                    break;
-                case "consultar-faixa":
-                    tipoEnvelope = typeof(nfsetipos.BeltaroConsultarNfseEnvio);
-                    break;
-                case "cancelar":
-                    tipoEnvelope = typeof(nfsetipos.BeltaroCancelarNfseEnvio);
-                    break;
-                case "versao":
-                case "urls":
-                    break;
-                default:
-                    Console.Error.WriteLine(USO);
-                    return 1;
-            }
-            if (tipoEnvelope != null && (args.Length < 2 || !File.Exists(args[1])))
-            {
-                Console.Error.WriteLine(USO);
-                return 1;
-            }
-
             Assembly dll = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["Plugin"]));
             IPluginSolucao plugin = null;
             foreach (Type tipo in dll.GetTypes())
@@ -58,6 +25,7 @@ namespace Encadeador
                     plugin = (IPluginSolucao)Activator.CreateInstance(tipo);
             }
 
+            string operacao = args.Length > 0 ? args[0] : "";
             string resposta = "";
             string producao = "";
             string homologacao = "";
@@ -75,37 +43,49 @@ namespace Encadeador
                 return 0;
             }
 
-            object envio;
-            using (FileStream arquivo = File.OpenRead(args[1]))
-                envio = new XmlSerializer(tipoEnvelope).Deserialize(arquivo);
+            if (args.Length < 2 || !File.Exists(args[1]))
+            {
+                Console.Error.WriteLine(USO);
+                return 1;
+            }
+
             string url = args.Length > 2 ? args[2] : homologacao;
             X509Certificate2 certificado = args.Length > 3 ? new X509Certificate2(args[3], args.Length > 4 ? args[4] : null) : null;
 
             switch (operacao)
             {
                 case "enviar":
-                    plugin.BeltaroEnviarLoteRps((nfsetipos.BeltaroEnviarLoteRpsEnvio)envio, url, certificado, ref resposta);
+                    plugin.BeltaroEnviarLoteRps(Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>(args[1]), url, certificado, ref resposta);
                     break;
                 case "enviar-sincrono":
-                    plugin.BeltaroEnviarLoteRpsSincrono((nfsetipos.BeltaroEnviarLoteRpsEnvio)envio, url, certificado,
+                    plugin.BeltaroEnviarLoteRpsSincrono(Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>(args[1]), url, certificado,
                                                         int.Parse(ConfigurationManager.AppSettings["Tentativas"]),
                                                         int.Parse(ConfigurationManager.AppSettings["Intervalo"]), ref resposta);
                     break;
                 case "consultar-lote":
-                    plugin.BeltaroConsultarLoteRps((nfsetipos.BeltaroConsultarLoteRpsEnvio)envio, url, certificado, ref resposta);
+                    plugin.BeltaroConsultarLoteRps(Le<nfsetipos.BeltaroConsultarLoteRpsEnvio>(args[1]), url, certificado, ref resposta);
                     break;
                 case "consultar-rps":
-                    plugin.BeltaroConsultarNfseRps((nfsetipos.BeltaroConsultarNfseRpsEnvio)envio, url, certificado, ref resposta);
+                    plugin.BeltaroConsultarNfseRps(Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(args[1]), url, certificado, ref resposta);
                     break;
                 case "consultar-faixa":
-                    plugin.BeltaroConsultarNfse((nfsetipos.BeltaroConsultarNfseEnvio)envio, url, certificado, ref resposta);
+                    plugin.BeltaroConsultarNfse(Le<nfsetipos.BeltaroConsultarNfseEnvio>(args[1]), url, certificado, ref resposta);
                     break;
                 case "cancelar":
-                    plugin.BeltaroCancelarNfse((nfsetipos.BeltaroCancelarNfseEnvio)envio, url, certificado, ref resposta);
+                    plugin.BeltaroCancelarNfse(Le<nfsetipos.BeltaroCancelarNfseEnvio>(args[1]), url, certificado, ref resposta);
                     break;
+                default:
+                    Console.Error.WriteLine(USO);
+                    return 1;
             }
             Console.WriteLine(resposta);
             return 0;
+        }
+
+        private static T Le<T>(string arquivo)
+        {
+            using (FileStream stream = File.OpenRead(arquivo))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(stream);
         }
     }
 }
