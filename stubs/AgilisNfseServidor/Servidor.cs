@@ -25,6 +25,7 @@ namespace AgilisNfseServidor
             public DateTime Recebido;
             public List<XmlElement> Declaracoes = new List<XmlElement>();
             public List<Nota> Notas;
+            public string Erros;
         }
 
         private class Nota
@@ -107,9 +108,11 @@ namespace AgilisNfseServidor
                     string protocolo = Texto(dados, "Protocolo");
                     Lote consultado = lotes.Find(l => l.Protocolo == protocolo && l.CpfCnpj == cpfCnpj);
                     if (consultado == null)
-                        return Erro("ConsultarLoteRpsResposta", "E86", "Número do protocolo não encontrado para este prestador", "Informe o protocolo que o envio do lote devolveu");
+                        return Erro("ConsultarLoteRpsResposta", "E86", "Número do protocolo não encontrado para este prestador", null);
                     if (consultado.Notas == null)
                         return "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>2</Situacao></ConsultarLoteRpsResposta>";
+                    if (consultado.Erros != null)
+                        return "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>3</Situacao><ListaMensagemRetornoLote>" + consultado.Erros + "</ListaMensagemRetornoLote></ConsultarLoteRpsResposta>";
                     return "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>4</Situacao>" + ListaNfse(consultado.Notas) + "</ConsultarLoteRpsResposta>";
                 case "ConsultarNfsePorRps":
                     string rps = Texto(dados, "Numero") + "/" + Texto(dados, "Serie") + "/" + Texto(dados, "Tipo");
@@ -133,7 +136,7 @@ namespace AgilisNfseServidor
                     if (cancelada == null)
                         return Erro("CancelarNfseResposta", "E78", "NFS-e não encontrada para este prestador", "Confira o número da NFS-e e o CNPJ");
                     if (cancelada.Cancelada)
-                        return Erro("CancelarNfseResposta", "E79", "NFS-e já está cancelada", "Nada a fazer");
+                        return Erro("CancelarNfseResposta", "E79", "NFS-e já está cancelada", null);
                     cancelada.Cancelada = true;
                     return "<CancelarNfseResposta xmlns=\"" + NAMESPACE + "\"><RetCancelamento><NfseCancelamento versao=\"2.02\"><Confirmacao><Pedido>" +
                            "<InfPedidoCancelamento><IdentificacaoNfse><Numero>" + cancelada.Numero.ToString("D15") + "</Numero>" +
@@ -173,10 +176,19 @@ namespace AgilisNfseServidor
                    "<DataRecebimento>" + lote.Recebido.ToString("s") + "</DataRecebimento><Protocolo>" + lote.Protocolo + "</Protocolo></EnviarLoteRpsResposta>";
         }
 
-        // Cada RPS do lote vira uma NFS-e com o próximo número
+        // Cada RPS do lote vira uma NFS-e com o próximo número; um RPS que já virou NFS-e recusa o lote todo (E10)
         private void Processa(Lote lote)
         {
             lote.Notas = new List<Nota>();
+            foreach (XmlElement declaracao in lote.Declaracoes)
+            {
+                string rps = Texto(declaracao, "Numero") + "/" + Texto(declaracao, "Serie") + "/" + Texto(declaracao, "Tipo");
+                if (notas.Exists(n => n.Rps == rps && n.CpfCnpj == lote.CpfCnpj))
+                    lote.Erros += "<MensagemRetornoLote><IdentificacaoRps><Numero>" + Texto(declaracao, "Numero") + "</Numero><Serie>" + Texto(declaracao, "Serie") +
+                                  "</Serie><Tipo>" + Texto(declaracao, "Tipo") + "</Tipo></IdentificacaoRps><Codigo>E10</Codigo><Mensagem>RPS já informado</Mensagem></MensagemRetornoLote>";
+            }
+            if (lote.Erros != null)
+                return;
             foreach (XmlElement declaracao in lote.Declaracoes)
             {
                 decimal servicos = Valor(declaracao, "ValorServicos");
@@ -219,7 +231,7 @@ namespace AgilisNfseServidor
         {
             return "<" + raiz + " xmlns=\"" + NAMESPACE + "\">" + (raiz == "ConsultarLoteRpsResposta" ? "<Situacao>1</Situacao>" : "") +
                    "<ListaMensagemRetorno><MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem + "</Mensagem>" +
-                   "<Correcao>" + correcao + "</Correcao></MensagemRetorno></ListaMensagemRetorno></" + raiz + ">";
+                   (correcao == null ? "" : "<Correcao>" + correcao + "</Correcao>") + "</MensagemRetorno></ListaMensagemRetorno></" + raiz + ">";
         }
 
         private static string Texto(XmlNode no, string nome)

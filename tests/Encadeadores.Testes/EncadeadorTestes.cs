@@ -65,6 +65,16 @@ namespace Encadeadores.Testes
         }
 
         [Fact]
+        public void LoteComRpsJaInformadoDevolveOErroDeCadaRps()
+        {
+            Ambiente ambiente = new Ambiente();
+            ambiente.Envia();
+            string resposta = ambiente.Envia("enviar-sincrono");
+            Assert.Contains("<Situacao>3</Situacao><ListaMensagemRetornoLote>", resposta);
+            Assert.Contains("<IdentificacaoRps><Numero>2</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><Codigo>E10</Codigo>", resposta);
+        }
+
+        [Fact]
         public void ConsultaLote()
         {
             Ambiente ambiente = new Ambiente();
@@ -120,19 +130,28 @@ namespace Encadeadores.Testes
         }
 
         [Fact]
-        public void ConsultaNfsePorFaixaComOsValoresDoRps()
+        public void ConsultaNfsePorFaixaDevolveCadaNfseComOsValoresDoRps()
         {
             Ambiente ambiente = new Ambiente();
             ambiente.Envia();
             string resposta = ambiente.Roda("consultar-faixa", "consultar-faixa.xml");
             nfsetipos.ConsultarNfseFaixaResposta faixa = (nfsetipos.ConsultarNfseFaixaResposta)new XmlSerializer(typeof(nfsetipos.ConsultarNfseFaixaResposta)).Deserialize(new StringReader(resposta));
-            nfsetipos.tcInfNfse nfse = ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)faixa.Item).CompNfse[0].Nfse.InfNfse;
+            nfsetipos.tcCompNfse[] lista = ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)faixa.Item).CompNfse;
+            Assert.Equal(2, lista.Length);
+            nfsetipos.tcInfNfse nfse = lista[0].Nfse.InfNfse;
             Assert.Equal("000000000000001", nfse.Numero);
-            Assert.Equal(new[] { 850.00m, 42.50m, 855.50m }, new[] { nfse.ValoresNfse.BaseCalculo, nfse.ValoresNfse.ValorIss, nfse.ValoresNfse.ValorLiquidoNfse });
-            nfsetipos.tcValoresDeclaracaoServico valores = nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Valores;
+            Assert.Equal(new[] { 850.00m, 42.50m, 813.00m }, new[] { nfse.ValoresNfse.BaseCalculo, nfse.ValoresNfse.ValorIss, nfse.ValoresNfse.ValorLiquidoNfse });
+            nfsetipos.tcDadosServico servico = nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico;
+            Assert.True(servico.ResponsavelRetencaoSpecified && servico.ResponsavelRetencao == 1);
+            nfsetipos.tcValoresDeclaracaoServico valores = servico.Valores;
             Assert.Equal(new[] { 1000m, 100m, 6.50m, 30m, 11m, 15m, 10m, 2m, 42.50m, 0.05m, 50m, 20m },
                          new[] { valores.ValorServicos, valores.ValorDeducoes, valores.ValorPis, valores.ValorCofins, valores.ValorInss, valores.ValorIr,
                                  valores.ValorCsll, valores.OutrasRetencoes, valores.ValorIss, valores.Aliquota, valores.DescontoIncondicionado, valores.DescontoCondicionado });
+            // O tomador do exterior, sem identificação nem CEP, e a alíquota com fração de ponto percentual
+            nfsetipos.tcInfDeclaracaoPrestacaoServico exterior = lista[1].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            Assert.Equal("Example Corp", exterior.Tomador.RazaoSocial);
+            Assert.Equal("Fifth Avenue", exterior.Tomador.Endereco.Endereco);
+            Assert.Equal(0.0201m, exterior.Servico.Valores.Aliquota);
         }
 
         [Fact]

@@ -163,7 +163,7 @@ namespace plugins
                 XmlNodeList listaElementosSerie = xmlDoc.GetElementsByTagName("Serie");
                 XmlNodeList listaElementosTipo = xmlDoc.GetElementsByTagName("Tipo");
 
-                if (listaElementosNumeroNfse != null && listaElementosNumeroNfse.Count > 0)
+                if (listaElementosCodigoVerificacao != null && listaElementosCodigoVerificacao.Count > 0)
                 {
                     string numeroNota = listaElementosNumeroNfse[0].InnerText;
                     if (!FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item))
@@ -188,8 +188,16 @@ namespace plugins
                 {
                     string msgErro = "";
                     XmlNodeList listaMensagemRetorno = xmlDoc.GetElementsByTagName("MensagemRetorno", "*");
+                    XmlNodeList listaMensagemRetornoLote = xmlDoc.GetElementsByTagName("ListaMensagemRetornoLote", "*");
+                    string lista = "ListaMensagemRetorno";
                     string situacao = "";
-                    if (listaMensagemRetorno.Count == 0)
+                    if (listaMensagemRetornoLote.Count > 0)
+                    {
+                        situacao = "3";
+                        lista = "ListaMensagemRetornoLote";
+                        msgErro = listaMensagemRetornoLote[0].InnerXml;
+                    }
+                    else if (listaMensagemRetorno.Count == 0)
                     {
                         situacao = "2";
                         msgErro = "<MensagemRetorno><Codigo>E99</Codigo><Mensagem>Nota em Processamento (Por favor, tente novamente mais tarde).</Mensagem><Correcao>Realizar operação ConsultaLote</Correcao></MensagemRetorno>";
@@ -202,7 +210,7 @@ namespace plugins
                         {
                             msgErro = msgErro + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText +
                                "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText +
-                               "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                               "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
 
                         }
 
@@ -211,7 +219,7 @@ namespace plugins
                                "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                                "<Situacao>" +
                                situacao +
-                               "</Situacao><ListaMensagemRetorno>" + msgErro + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+                               "</Situacao><" + lista + ">" + msgErro + "</" + lista + "></ConsultarLoteRpsResposta>";
                 }
 
             }
@@ -450,7 +458,7 @@ namespace plugins
                     {
                         ret = ret + "<MensagemRetorno><Codigo>" + node.ChildNodes.Item(0).InnerText +
                            "</Codigo><Mensagem>" + node.ChildNodes.Item(1).InnerText +
-                           "</Mensagem><Correcao>" + node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                           "</Mensagem><Correcao>" + node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
 
                     }
                     resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
@@ -532,7 +540,7 @@ namespace plugins
                 destValores.OutrasRetencoesSpecified = origValores.OutrasRetencoesSpecified;
                 destValores.ValorIss = origValores.ValorIss;
                 destValores.ValorIssSpecified = origValores.ValorIssSpecified;
-                destValores.Aliquota = Convert.ToDecimal((origValores.Aliquota / 100).ToString("n2"));
+                destValores.Aliquota = Convert.ToDecimal((origValores.Aliquota / 100).ToString("n4"));
                 destValores.AliquotaSpecified = origValores.AliquotaSpecified;
                 destValores.DescontoIncondicionado = origValores.DescontoIncondicionado;
                 destValores.DescontoIncondicionadoSpecified = origValores.DescontoIncondicionadoSpecified;
@@ -543,6 +551,7 @@ namespace plugins
                
                 
                 destServico.IssRetido = origServico.IssRetido;
+                destServico.ResponsavelRetencaoSpecified = origServico.ResponsavelRetencaoSpecified;
                 destServico.ResponsavelRetencao = origServico.ResponsavelRetencao;
                 destServico.ItemListaServico = origServico.ItemListaServico;
                 destServico.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
@@ -674,15 +683,18 @@ namespace plugins
             else if (orig.Item.GetType() == typeof(ConsultarLoteRpsRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
-                nfsetipos.tcCompNfse[] origListaNfse = new nfsetipos.tcCompNfse[1];
-                origListaNfse[0] = new nfsetipos.tcCompNfse();
                 ConsultarLoteRpsRespostaListaNfse listaNfse = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                origListaNfse[0].Nfse = new nfsetipos.tcNfse();
-                origListaNfse[0].Nfse.versao = "2.00";
-                origListaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                tcInfNfse infNfse = listaNfse.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse destInfNfse = origListaNfse[0].Nfse.InfNfse;
-                ConverteNfse(infNfse, destInfNfse);
+                nfsetipos.tcCompNfse[] origListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
+                for (int i = 0; i < origListaNfse.Length; i++)
+                {
+                    origListaNfse[i] = new nfsetipos.tcCompNfse();
+                    origListaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    origListaNfse[i].Nfse.versao = "2.00";
+                    origListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    tcInfNfse infNfse = listaNfse.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse destInfNfse = origListaNfse[i].Nfse.InfNfse;
+                    ConverteNfse(infNfse, destInfNfse);
+                }
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = origListaNfse;
             }
 
@@ -756,15 +768,18 @@ namespace plugins
             if (orig.Item.GetType() == typeof(ConsultarNfseFaixaRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
-                nfsetipos.tcCompNfse[] origListaNfse = new nfsetipos.tcCompNfse[1];
-                origListaNfse[0] = new nfsetipos.tcCompNfse();
                 ConsultarNfseFaixaRespostaListaNfse listaNfse = (ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                origListaNfse[0].Nfse = new nfsetipos.tcNfse();
-                origListaNfse[0].Nfse.versao = "2.00";
-                origListaNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                tcInfNfse infNfse = listaNfse.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse destInfNfse = origListaNfse[0].Nfse.InfNfse;
-                ConverteNfse(infNfse, destInfNfse);
+                nfsetipos.tcCompNfse[] origListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
+                for (int i = 0; i < origListaNfse.Length; i++)
+                {
+                    origListaNfse[i] = new nfsetipos.tcCompNfse();
+                    origListaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    origListaNfse[i].Nfse.versao = "2.00";
+                    origListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    tcInfNfse infNfse = listaNfse.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse destInfNfse = origListaNfse[i].Nfse.InfNfse;
+                    ConverteNfse(infNfse, destInfNfse);
+                }
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = origListaNfse;
             }
             return dest;
@@ -987,11 +1002,14 @@ namespace plugins
             if (origInf.Tomador != null)
             {
                 destInf.Tomador = new nfsetipos.tcDadosTomador();
-                destInf.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
-                destInf.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                destInf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (origInf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf);
-                destInf.Tomador.IdentificacaoTomador.CpfCnpj.Item = origInf.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-                destInf.Tomador.IdentificacaoTomador.InscricaoMunicipal = origInf.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                if (origInf.Tomador.IdentificacaoTomador != null)
+                {
+                    destInf.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
+                    destInf.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                    destInf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (origInf.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cnpj ? nfsetipos.ItemChoiceType.Cnpj : nfsetipos.ItemChoiceType.Cpf);
+                    destInf.Tomador.IdentificacaoTomador.CpfCnpj.Item = origInf.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                    destInf.Tomador.IdentificacaoTomador.InscricaoMunicipal = origInf.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                }
                 destInf.Tomador.RazaoSocial = origInf.Tomador.RazaoSocial;
                 if (origInf.Tomador.Endereco != null)
                 {
@@ -1005,7 +1023,7 @@ namespace plugins
                     destInf.Tomador.Endereco.Uf = origInf.Tomador.Endereco.Uf;
                     destInf.Tomador.Endereco.CodigoPaisSpecified = false;
                     destInf.Tomador.Endereco.CodigoPais = Convert.ToInt32(origInf.Tomador.Endereco.CodigoPais);
-                    destInf.Tomador.Endereco.Cep = origInf.Tomador.Endereco.Cep.ToString();
+                    destInf.Tomador.Endereco.Cep = origInf.Tomador.Endereco.Cep;
                 }
                 if (origInf.Tomador.Contato != null)
                 {
