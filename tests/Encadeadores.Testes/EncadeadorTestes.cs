@@ -83,6 +83,8 @@ namespace Encadeadores.Testes
             Assert.Contains("<Situacao>4</Situacao>", resposta);
             Assert.Contains("<InfNfse><Numero>1</Numero>", resposta);
             Assert.Contains("<IdentificacaoRps><Numero>1</Numero><Serie>A</Serie><Tipo>1</Tipo>", resposta);
+            Assert.Contains("<InfNfse><Numero>2</Numero>", resposta);
+            Assert.Contains("<IdentificacaoRps><Numero>2</Numero><Serie>A</Serie><Tipo>1</Tipo>", resposta);
         }
 
         [Fact]

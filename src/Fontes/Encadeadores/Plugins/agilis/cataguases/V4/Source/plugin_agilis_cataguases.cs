@@ -165,15 +165,23 @@ namespace plugins
 
                 if (listaElementosCodigoVerificacao != null && listaElementosCodigoVerificacao.Count > 0)
                 {
-                    string numeroNota = listaElementosNumeroNfse[0].InnerText;
-                    if (!FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item))
-                    {
-                        numeroNota = FunGenericas.retornaNumeroNfse(numeroNota);
-                    }
-
                     resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\" " +
                                     "xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
-                                    "xsi:schemaLocation=\"nfse.xsd\"><Situacao>4</Situacao><ListaNfse>\n" +
+                                    "xsi:schemaLocation=\"nfse.xsd\"><Situacao>4</Situacao><ListaNfse>\n";
+                    foreach (XmlElement compNfse in xmlDoc.GetElementsByTagName("CompNfse"))
+                    {
+                        listaElementosNumeroNfse = compNfse.GetElementsByTagName("Numero");
+                        listaElementosDataEmissaoNfse = compNfse.GetElementsByTagName("DataEmissao");
+                        listaElementosCodigoVerificacao = compNfse.GetElementsByTagName("CodigoVerificacao");
+                        listaElementosSerie = compNfse.GetElementsByTagName("Serie");
+                        listaElementosTipo = compNfse.GetElementsByTagName("Tipo");
+                        string numeroNota = listaElementosNumeroNfse[0].InnerText;
+                        if (!FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item))
+                        {
+                            numeroNota = FunGenericas.retornaNumeroNfse(numeroNota);
+                        }
+
+                        resposta = resposta +
                                     "<CompNfse><Nfse><InfNfse><Numero>" + numeroNota + "</Numero><CodigoVerificacao>" + 
                                     listaElementosCodigoVerificacao[0].InnerText + "</CodigoVerificacao><DataEmissao>" + 
                                     listaElementosDataEmissaoNfse[0].InnerText + 
@@ -182,7 +190,9 @@ namespace plugins
                                     "</Serie><Tipo>" + listaElementosTipo[0].InnerText + "</Tipo></IdentificacaoRps><DataEmissao>" + 
                                     listaElementosDataEmissaoNfse[0].InnerText + "</DataEmissao> <Status>0</Status></Rps><Competencia>" + 
                                     listaElementosDataEmissaoNfse[0].InnerText + 
-                                    "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
+                                    "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";
+                    }
+                    resposta = resposta + "</ListaNfse></ConsultarLoteRpsResposta>";
                 }
                 else
                 {
