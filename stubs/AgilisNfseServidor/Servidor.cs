@@ -115,7 +115,7 @@ namespace AgilisNfseServidor
                         return "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>3</Situacao><ListaMensagemRetornoLote>" + consultado.Erros + "</ListaMensagemRetornoLote></ConsultarLoteRpsResposta>";
                     return "<ConsultarLoteRpsResposta xmlns=\"" + NAMESPACE + "\"><Situacao>4</Situacao>" + ListaNfse(consultado.Notas) + "</ConsultarLoteRpsResposta>";
                 case "ConsultarNfsePorRps":
-                    string rps = Texto(dados, "Numero") + "/" + Texto(dados, "Serie") + "/" + Texto(dados, "Tipo");
+                    string rps = Rps(dados);
                     Nota nota = notas.Find(n => n.Rps == rps && n.CpfCnpj == cpfCnpj);
                     if (nota == null)
                         return Erro("ConsultarNfseRpsResposta", "E92", "RPS não encontrado ou ainda não convertido em NFS-e", "Confira número, série e tipo do RPS");
@@ -182,7 +182,7 @@ namespace AgilisNfseServidor
             lote.Notas = new List<Nota>();
             foreach (XmlElement declaracao in lote.Declaracoes)
             {
-                string rps = Texto(declaracao, "Numero") + "/" + Texto(declaracao, "Serie") + "/" + Texto(declaracao, "Tipo");
+                string rps = Rps(declaracao);
                 if (notas.Exists(n => n.Rps == rps && n.CpfCnpj == lote.CpfCnpj))
                     lote.Erros += "<MensagemRetornoLote><IdentificacaoRps><Numero>" + Texto(declaracao, "Numero") + "</Numero><Serie>" + Texto(declaracao, "Serie") +
                                   "</Serie><Tipo>" + Texto(declaracao, "Tipo") + "</Tipo></IdentificacaoRps><Codigo>E10</Codigo><Mensagem>RPS já informado</Mensagem></MensagemRetornoLote>";
@@ -205,7 +205,7 @@ namespace AgilisNfseServidor
                 nota.CpfCnpj = lote.CpfCnpj;
                 XmlNode prestador = declaracao.SelectSingleNode("*[local-name()='Prestador']");
                 nota.InscricaoMunicipal = Texto(prestador, "InscricaoMunicipal");
-                nota.Rps = Texto(declaracao, "Numero") + "/" + Texto(declaracao, "Serie") + "/" + Texto(declaracao, "Tipo");
+                nota.Rps = Rps(declaracao);
                 nota.CompNfse = "<CompNfse><Nfse versao=\"2.02\"><InfNfse Id=\"nfse" + nota.Numero + "\"><Numero>" + nota.Numero.ToString("D15") + "</Numero>" +
                                 "<CodigoVerificacao>" + Guid.NewGuid().ToString("N").Substring(0, 9).ToUpper() + "</CodigoVerificacao>" +
                                 "<DataEmissao>" + DateTime.Now.ToString("s") + "</DataEmissao><ValoresNfse>" +
@@ -238,6 +238,12 @@ namespace AgilisNfseServidor
         {
             XmlNode achado = no.SelectSingleNode(".//*[local-name()='" + nome + "']");
             return achado == null ? null : achado.InnerText.Trim();
+        }
+
+        // Número/série/tipo do RPS, a chave com que o stand-in acha a NFS-e de um RPS
+        private static string Rps(XmlNode no)
+        {
+            return Texto(no, "Numero") + "/" + Texto(no, "Serie") + "/" + Texto(no, "Tipo");
         }
 
         private static decimal Valor(XmlNode no, string nome)
