@@ -694,18 +694,18 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
                 ConsultarLoteRpsRespostaListaNfse listaNfse = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] origListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
-                for (int i = 0; i < origListaNfse.Length; i++)
+                nfsetipos.tcCompNfse[] destListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
+                for (int i = 0; i < destListaNfse.Length; i++)
                 {
-                    origListaNfse[i] = new nfsetipos.tcCompNfse();
-                    origListaNfse[i].Nfse = new nfsetipos.tcNfse();
-                    origListaNfse[i].Nfse.versao = "2.00";
-                    origListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    destListaNfse[i] = new nfsetipos.tcCompNfse();
+                    destListaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    destListaNfse[i].Nfse.versao = "2.00";
+                    destListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
                     tcInfNfse infNfse = listaNfse.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse destInfNfse = origListaNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse destInfNfse = destListaNfse[i].Nfse.InfNfse;
                     ConverteNfse(infNfse, destInfNfse);
                 }
-                ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = origListaNfse;
+                ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = destListaNfse;
             }
 
             return dest;
@@ -779,18 +779,18 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
                 ConsultarNfseFaixaRespostaListaNfse listaNfse = (ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] origListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
-                for (int i = 0; i < origListaNfse.Length; i++)
+                nfsetipos.tcCompNfse[] destListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
+                for (int i = 0; i < destListaNfse.Length; i++)
                 {
-                    origListaNfse[i] = new nfsetipos.tcCompNfse();
-                    origListaNfse[i].Nfse = new nfsetipos.tcNfse();
-                    origListaNfse[i].Nfse.versao = "2.00";
-                    origListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    destListaNfse[i] = new nfsetipos.tcCompNfse();
+                    destListaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    destListaNfse[i].Nfse.versao = "2.00";
+                    destListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
                     tcInfNfse infNfse = listaNfse.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse destInfNfse = origListaNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse destInfNfse = destListaNfse[i].Nfse.InfNfse;
                     ConverteNfse(infNfse, destInfNfse);
                 }
-                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = origListaNfse;
+                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = destListaNfse;
             }
             return dest;
         }
@@ -825,9 +825,9 @@ namespace plugins
             }
             if (orig.Item.GetType() == typeof(tcCancelamentoNfse))
             {
-                nfsetipos.tcCancelamentoNfse[] ncfs = new nfsetipos.tcCancelamentoNfse[1];
-                ncfs[0] = new nfsetipos.tcCancelamentoNfse();
-                ncfs[0].versao = "2.02";
+                nfsetipos.tcCancelamentoNfse[] cancelamentos = new nfsetipos.tcCancelamentoNfse[1];
+                cancelamentos[0] = new nfsetipos.tcCancelamentoNfse();
+                cancelamentos[0].versao = "2.02";
 
                 nfsetipos.tcConfirmacaoCancelamento conf = new nfsetipos.tcConfirmacaoCancelamento();
                 tcConfirmacaoCancelamento origConf = ((tcCancelamentoNfse)orig.Item).Confirmacao;
@@ -844,8 +844,8 @@ namespace plugins
                 conf.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = origConf.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
                 conf.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = origConf.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
                 conf.DataHora = origConf.DataHora;
-                ncfs[0].Confirmacao = conf;
-                dest.Item = ncfs;
+                cancelamentos[0].Confirmacao = conf;
+                dest.Item = cancelamentos;
             }
 
             return dest;
