@@ -277,13 +277,9 @@ namespace plugins
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(ret);
                 XmlNodeList listaElementosDataEmissao = xmlDoc.GetElementsByTagName("DataEmissao", "*");
-                XmlNodeList listaElementosDataEmissaoNfse = xmlDoc.GetElementsByTagName("DataEmissao", "*");
                 XmlNodeList listaElementosNumeroNfse = xmlDoc.GetElementsByTagName("Numero", "*");
                 XmlNodeList listaElementosSerie = xmlDoc.GetElementsByTagName("Serie", "*");
                 XmlNodeList listaElementosCodigoVerificacao = xmlDoc.GetElementsByTagName("CodigoVerificacao", "*");
-                XmlNodeList listaElementosSimples = xmlDoc.GetElementsByTagName("OptanteSimplesNacional", "*");
-                string simples = "";
-                XmlNodeList listaIdentificacaoRps = xmlDoc.GetElementsByTagName("IdentificacaoRps", "*");
 
                 if (listaElementosNumeroNfse != null && listaElementosNumeroNfse.Count > 0)
                 {
@@ -312,8 +308,7 @@ namespace plugins
                     xs = new XmlSerializer(typeof(ConsultarNfseRpsResposta));
                     ConsultarNfseRpsResposta r = (ConsultarNfseRpsResposta)xs.Deserialize(stream);
                     // Transforma o objeto em string
-                    nfsetipos.ConsultarNfseRpsResposta ri = null;
-                    ri = ConverteConsultarNfseRpsResposta(r);
+                    nfsetipos.ConsultarNfseRpsResposta ri = ConverteConsultarNfseRpsResposta(r);
 
                     stream = new MemoryStream(512000);
 
