@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Encadeadores.Testes
 {
-    // Cada job rodado pelo Encadeador.exe como o usuário o roda, contra o stand-in do webservice da cidade
+    // Cada operação rodada pelo Encadeador.exe como o usuário o roda, contra o stand-in do webservice da cidade
     public class EncadeadorTestes
     {
         [Fact]
