@@ -689,18 +689,7 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
                 ConsultarLoteRpsRespostaListaNfse listaNfse = (ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] destListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
-                for (int i = 0; i < destListaNfse.Length; i++)
-                {
-                    destListaNfse[i] = new nfsetipos.tcCompNfse();
-                    destListaNfse[i].Nfse = new nfsetipos.tcNfse();
-                    destListaNfse[i].Nfse.versao = "2.00";
-                    destListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    tcInfNfse infNfse = listaNfse.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse destInfNfse = destListaNfse[i].Nfse.InfNfse;
-                    ConverteNfse(infNfse, destInfNfse);
-                }
-                ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = destListaNfse;
+                ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = ConverteListaNfse(listaNfse.CompNfse);
             }
 
             return dest;
@@ -774,18 +763,7 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
                 ConsultarNfseFaixaRespostaListaNfse listaNfse = (ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                nfsetipos.tcCompNfse[] destListaNfse = new nfsetipos.tcCompNfse[listaNfse.CompNfse.Length];
-                for (int i = 0; i < destListaNfse.Length; i++)
-                {
-                    destListaNfse[i] = new nfsetipos.tcCompNfse();
-                    destListaNfse[i].Nfse = new nfsetipos.tcNfse();
-                    destListaNfse[i].Nfse.versao = "2.00";
-                    destListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    tcInfNfse infNfse = listaNfse.CompNfse[i].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse destInfNfse = destListaNfse[i].Nfse.InfNfse;
-                    ConverteNfse(infNfse, destInfNfse);
-                }
-                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = destListaNfse;
+                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = ConverteListaNfse(listaNfse.CompNfse);
             }
             return dest;
         }
@@ -881,6 +859,22 @@ namespace plugins
                     dest.MensagemRetorno[i].Mensagem = orig.MensagemRetorno[i].Mensagem;
                 }
             }
+        }
+
+        private nfsetipos.tcCompNfse[] ConverteListaNfse(tcCompNfse[] listaNfse)
+        {
+            nfsetipos.tcCompNfse[] destListaNfse = new nfsetipos.tcCompNfse[listaNfse.Length];
+            for (int i = 0; i < destListaNfse.Length; i++)
+            {
+                destListaNfse[i] = new nfsetipos.tcCompNfse();
+                destListaNfse[i].Nfse = new nfsetipos.tcNfse();
+                destListaNfse[i].Nfse.versao = "2.00";
+                destListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                tcInfNfse infNfse = listaNfse[i].Nfse.InfNfse;
+                nfsetipos.tcInfNfse destInfNfse = destListaNfse[i].Nfse.InfNfse;
+                ConverteNfse(infNfse, destInfNfse);
+            }
+            return destListaNfse;
         }
 
         private void ConverteNfse(tcInfNfse nfseOrig, nfsetipos.tcInfNfse nfseDest)
