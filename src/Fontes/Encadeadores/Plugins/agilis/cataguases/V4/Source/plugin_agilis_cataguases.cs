@@ -157,11 +157,7 @@ namespace plugins
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(ret);
-                XmlNodeList listaElementosNumeroNfse = xmlDoc.GetElementsByTagName("Numero");
-                XmlNodeList listaElementosDataEmissaoNfse = xmlDoc.GetElementsByTagName("DataEmissao");
                 XmlNodeList listaElementosCodigoVerificacao = xmlDoc.GetElementsByTagName("CodigoVerificacao");
-                XmlNodeList listaElementosSerie = xmlDoc.GetElementsByTagName("Serie");
-                XmlNodeList listaElementosTipo = xmlDoc.GetElementsByTagName("Tipo");
 
                 if (listaElementosCodigoVerificacao != null && listaElementosCodigoVerificacao.Count > 0)
                 {
@@ -170,11 +166,11 @@ namespace plugins
                                     "xsi:schemaLocation=\"nfse.xsd\"><Situacao>4</Situacao><ListaNfse>\n";
                     foreach (XmlElement compNfse in xmlDoc.GetElementsByTagName("CompNfse"))
                     {
-                        listaElementosNumeroNfse = compNfse.GetElementsByTagName("Numero");
-                        listaElementosDataEmissaoNfse = compNfse.GetElementsByTagName("DataEmissao");
+                        XmlNodeList listaElementosNumeroNfse = compNfse.GetElementsByTagName("Numero");
+                        XmlNodeList listaElementosDataEmissaoNfse = compNfse.GetElementsByTagName("DataEmissao");
                         listaElementosCodigoVerificacao = compNfse.GetElementsByTagName("CodigoVerificacao");
-                        listaElementosSerie = compNfse.GetElementsByTagName("Serie");
-                        listaElementosTipo = compNfse.GetElementsByTagName("Tipo");
+                        XmlNodeList listaElementosSerie = compNfse.GetElementsByTagName("Serie");
+                        XmlNodeList listaElementosTipo = compNfse.GetElementsByTagName("Tipo");
                         string numeroNota = listaElementosNumeroNfse[0].InnerText;
                         if (!FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item))
                         {
